@@ -398,8 +398,8 @@ namespace News
                 {
                     MessagePart part = new MessagePart();
                     // This is the file name without its directory or last extension, e.g.
-                    // "C:\a\Movie.part1.dat" gives "Movie.part1".
-                    part.File = fle.Substring(fle.LastIndexOf(@"\") + 1, fle.LastIndexOf(".") - fle.LastIndexOf(@"\") - 1);
+                    // "Articles/Movie.part1.dat" gives "Movie.part1".
+                    part.File = Path.GetFileNameWithoutExtension(fle);
                     part.Part = file.GetSegmentIndex(i);
                     part.MessageID = file.GetReference(i);
                     part.Subject = file.GetSubject();
@@ -558,7 +558,7 @@ namespace News
                     // the segmentFileName given to GetBody plus ".dat".
                     if (File.Exists(Parameters.SegmentsDirectory + mp.File + mp.Part.ToString().PadLeft(10, '0') + ".dat"))
                     {
-                        messageParts.Remove(mp);
+                        messageParts.RemoveAt(i--);
                     }
                     else
                     {

@@ -60,6 +60,8 @@ namespace News
                 s.Close();
                 DebugOutput.WriteEvent("Socket Shutdown");
             }
+            if (TimeOut != null)
+                TimeOut(this);
         }
 
         public event ConnectionErrorDelegate ConnectionError;
@@ -349,7 +351,6 @@ namespace News
 
                                 OnMessageBodyReceive(articleReference, downloadToFileName);
                                 downloadToFileName = "";
-                                articleReference = "";
                                 nextCommand = Operation();
                             }
                         }
