@@ -70,7 +70,7 @@ namespace News
             DebugOutput.WriteEvent("Connection Error");
             operations.Clear();
             active = false;
-            if (s.Connected) s.Close();
+            s.Close();
             if (!shutdown)
             {
                 if (ConnectionError != null)
@@ -105,7 +105,6 @@ namespace News
         public void GetBody(string articleReference, string fileName)
         {
             operations.Enqueue("ARTICLE " + articleReference + "***" + fileName);
-            this.articleReference = articleReference.Substring(1, articleReference.Length - 2);
         }
 
         public Engine(int indexInArray, IPEndPoint remotehost, string userName, string password)
@@ -178,7 +177,7 @@ namespace News
                     Thread.Sleep(100);
                     int count = 0;
                     count = s.Receive(data, 0, data.Length, SocketFlags.None);
-                    if (count == -1)
+                    if (count == 0)
                     {
                         OnConnectionError("Connection was broken");
                     }
@@ -226,7 +225,9 @@ namespace News
                 throw ex;
             }
             catch (Exception)
-            {}                
+            {
+                exceptions.Enqueue("CONERR");
+            }
         }
 
         private void Dispatcher()
@@ -251,7 +252,7 @@ namespace News
 
                         if (state == State.Connect)
                         {
-                            if (CheckPatternAtPosition(0, buffer, Encoding.ASCII.GetBytes("200 ")))
+                            if (CheckPatternAtPosition(0, buffer, Encoding.ASCII.GetBytes("200 ")) || CheckPatternAtPosition(0, buffer, Encoding.ASCII.GetBytes("201 ")))
                             {
                                 if (userName != "")
                                 {
@@ -261,6 +262,8 @@ namespace News
                                 else
                                 {
                                     state = State.Authenticated;
+                                    OnAuthorized();
+                                    nextCommand = Operation();
                                 }
                             }
                         }
@@ -274,6 +277,7 @@ namespace News
                             if (CheckPatternAtPosition(0, buffer, Encoding.ASCII.GetBytes("281 ")))
                             {
                                 state = State.Authenticated;
+                                OnAuthorized();
                                 nextCommand = Operation();
                             }
                         }
@@ -285,7 +289,7 @@ namespace News
                                 OnAuthorized();
                                 nextCommand = Operation();
                             }
-                            if (CheckPatternAtPosition(0, buffer, Encoding.ASCII.GetBytes("502 ")))
+                            if (CheckPatternAtPosition(0, buffer, Encoding.ASCII.GetBytes("502 ")) || CheckPatternAtPosition(0, buffer, Encoding.ASCII.GetBytes("481 ")))
                             {
                                 state = State.AccessDenied;
                                 OnAccessDenied();
@@ -360,7 +364,7 @@ namespace News
             }
             catch (Exception)
             {
-
+                if (active) exceptions.Enqueue("CONERR");
             }
         }
 
@@ -403,6 +407,8 @@ namespace News
                 }
             }
             string nextCommand = operations.Dequeue().ToString() + "\r\n";
+            // The time spent waiting for work is no silence of the server.
+            lastRead = DateTime.Now;
 
             lastCommand = nextCommand;
             if (nextCommand.StartsWith("ARTICLE "))
@@ -411,6 +417,7 @@ namespace News
                 state = State.ArticleRequested;
                 int idx = nextCommand.IndexOf("***");
                 downloadToFileName = nextCommand.Substring(idx + 3, nextCommand.Length - idx - 5);
+                articleReference = nextCommand.Substring(9, idx - 10);
                 return nextCommand.Substring(0, idx) + "\r\n";
             }
             else
@@ -423,9 +430,15 @@ namespace News
         public void StoreMessage(byte[] buffer, string Subject)
         {
             FileStream fs = File.Open(Parameters.SegmentsDirectory + Subject + ".dat", FileMode.Create, FileAccess.Write, FileShare.Read);
-            int pos = SeekBytePattern(0, buffer, Encoding.ASCII.GetBytes("\r\n")) + 2;
-            fs.Write(buffer, pos, buffer.Length - pos);
-            fs.Close();
+            try
+            {
+                int pos = SeekBytePattern(0, buffer, Encoding.ASCII.GetBytes("\r\n")) + 2;
+                fs.Write(buffer, pos, buffer.Length - pos);
+            }
+            finally
+            {
+                fs.Close();
+            }
         }
 
         public void BufferCopy(byte[] source, ref byte[] target, int sourceStart, int targetStart, int length)

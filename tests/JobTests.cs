@@ -29,6 +29,16 @@ namespace News.Tests
             Directory.SetCurrentDirectory(folder);
         }
 
+        /// <summary>
+        /// Waits up to ten seconds for what the engine sends next to the server's end.
+        /// </summary>
+        private static string Receive(Socket server)
+        {
+            byte[] data = new byte[1000];
+            server.ReceiveTimeout = 10000;
+            return Encoding.ASCII.GetString(data, 0, server.Receive(data));
+        }
+
         [Fact]
         public void ReadSettingsResolvesTheServerAndRefusesWhatIsMissing()
         {
@@ -127,23 +137,42 @@ namespace News.Tests
         [Fact]
         public void EngineReportsConnectionErrorAndAccessDenied()
         {
-            // A server that refuses the password with 502.
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             IPEndPoint endPoint = (IPEndPoint)listener.LocalEndpoint;
-            ManualResetEvent denied = new ManualResetEvent(false);
-            Engine engine = new Engine(0, endPoint, "reader", "wrong");
-            engine.AccessDenied += sender => denied.Set();
-            engine.Connect();
-            using (Socket server = listener.AcceptSocket())
+            Engine engine;
+            // A server that refuses the password, with either code.
+            foreach (string refusal in new[] { "502 Access denied\r\n", "481 Authentication failed\r\n" })
             {
-                byte[] command = new byte[100];
-                server.Send(Encoding.ASCII.GetBytes("200 ready\r\n"));
-                server.Receive(command);
-                server.Send(Encoding.ASCII.GetBytes("381 Enter password\r\n"));
-                server.Receive(command);
-                server.Send(Encoding.ASCII.GetBytes("502 Access denied\r\n"));
-                Assert.True(denied.WaitOne(10000));
+                ManualResetEvent denied = new ManualResetEvent(false);
+                engine = new Engine(0, endPoint, "reader", "wrong");
+                engine.AccessDenied += sender => denied.Set();
+                engine.Connect();
+                using (Socket server = listener.AcceptSocket())
+                {
+                    server.Send(Encoding.ASCII.GetBytes("200 ready\r\n"));
+                    Assert.Equal("AUTHINFO USER reader\r\n", Receive(server));
+                    server.Send(Encoding.ASCII.GetBytes("381 Enter password\r\n"));
+                    Assert.Equal("AUTHINFO PASS wrong\r\n", Receive(server));
+                    server.Send(Encoding.ASCII.GetBytes(refusal));
+                    Assert.True(denied.WaitOne(10000), refusal);
+                }
+            }
+
+            // A reply the engine cannot read, and a server that closes the connection.
+            foreach (string reply in new[] { "20", "" })
+            {
+                ManualResetEvent broken = new ManualResetEvent(false);
+                engine = new Engine(0, endPoint, "reader", "secret");
+                engine.ConnectionError += (sender, message) => broken.Set();
+                engine.Connect();
+                using (Socket server = listener.AcceptSocket())
+                {
+                    server.Send(Encoding.ASCII.GetBytes(reply));
+                    if (reply == "")
+                        server.Close();
+                    Assert.True(broken.WaitOne(10000), reply);
+                }
             }
             listener.Stop();
 
@@ -153,6 +182,84 @@ namespace News.Tests
             engine.ConnectionError += (sender, message) => error = message;
             engine.Connect();
             Assert.NotNull(error);
+        }
+
+        [Fact]
+        public void EngineStartsOnEitherGreetingAndNamesEachArticleItGets()
+        {
+            EnterNewFolder();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            IPEndPoint endPoint = (IPEndPoint)listener.LocalEndpoint;
+            // A greeting that allows no posting still starts the login.
+            Engine engine = new Engine(0, endPoint, "reader", "secret");
+            engine.Connect();
+            using (Socket server = listener.AcceptSocket())
+            {
+                server.Send(Encoding.ASCII.GetBytes("201 ready, no posting\r\n"));
+                Assert.Equal("AUTHINFO USER reader\r\n", Receive(server));
+            }
+            engine.ShutDown();
+
+            // With no user name the engine asks for its articles at once, and each event names
+            // the article it is about, though both were queued before the first came.
+            List<string> events = new List<string>();
+            ManualResetEvent done = new ManualResetEvent(false);
+            engine = new Engine(0, endPoint, "", "");
+            engine.MessageBodyReceive += (sender, reference, file) => events.Add(reference + " " + file);
+            engine.NoSuchArticle += (sender, reference, file) => { events.Add(reference + " " + file + " Not Found"); done.Set(); };
+            engine.GetBody("<a@x>", "a");
+            engine.GetBody("<b@x>", "b");
+            engine.Connect();
+            using (Socket server = listener.AcceptSocket())
+            {
+                server.Send(Encoding.ASCII.GetBytes("200 ready\r\n"));
+                Assert.Equal("ARTICLE <a@x>\r\n", Receive(server));
+                server.Send(Encoding.ASCII.GetBytes("220 0 <a@x> article\r\n\r\nA\r\n.\r\n"));
+                Assert.Equal("ARTICLE <b@x>\r\n", Receive(server));
+                server.Send(Encoding.ASCII.GetBytes("430 No such article\r\n"));
+                Assert.True(done.WaitOne(10000));
+            }
+            listener.Stop();
+            Assert.Equal(new[] { "a@x a", "b@x b Not Found" }, events);
+        }
+
+        [Fact]
+        public void EngineTimesOutOnlyWhenTheServerIsSilent()
+        {
+            EnterNewFolder();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            IPEndPoint endPoint = (IPEndPoint)listener.LocalEndpoint;
+            // One engine waits for work longer than the timeout, then gets its answer at once.
+            bool idleTimedOut = false;
+            ManualResetEvent received = new ManualResetEvent(false);
+            Engine idle = new Engine(0, endPoint, "", "");
+            idle.TimeOut += sender => idleTimedOut = true;
+            idle.MessageBodyReceive += (sender, reference, file) => received.Set();
+            idle.Connect();
+            Socket idleServer = listener.AcceptSocket();
+            idleServer.Send(Encoding.ASCII.GetBytes("200 ready\r\n"));
+            // The other never gets an answer.
+            ManualResetEvent timedOut = new ManualResetEvent(false);
+            Engine silent = new Engine(1, endPoint, "", "");
+            silent.TimeOut += sender => timedOut.Set();
+            silent.GetBody("<b@x>", "b");
+            silent.Connect();
+            Socket silentServer = listener.AcceptSocket();
+            silentServer.Send(Encoding.ASCII.GetBytes("200 ready\r\n"));
+            Assert.Equal("ARTICLE <b@x>\r\n", Receive(silentServer));
+
+            Thread.Sleep(101000);
+            idle.GetBody("<a@x>", "a");
+            Assert.Equal("ARTICLE <a@x>\r\n", Receive(idleServer));
+            idleServer.Send(Encoding.ASCII.GetBytes("220 0 <a@x> article\r\n\r\nA\r\n.\r\n"));
+            Assert.True(received.WaitOne(10000));
+            Assert.False(idleTimedOut);
+            Assert.True(timedOut.WaitOne(10000));
+            idleServer.Close();
+            silentServer.Close();
+            listener.Stop();
         }
     }
 }
