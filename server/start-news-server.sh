@@ -9,7 +9,6 @@ user=$(sed -n 3p setting.dat | tr -d '\r')
 pass=$(sed -n 4p setting.dat | tr -d '\r')
 bin=/usr/lib/news/bin
 asnews() { su news -s /bin/sh -c "$1"; }
-running() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
 
 if ! dpkg -s inn2 2>/dev/null | grep -q '^Status: install ok installed'; then
   apt-get update
@@ -35,10 +34,11 @@ access "readers" {
 CONF
 
 mkdir -p /run/news && chown news:news /run/news
-if ! running /run/news/innd.pid; then
+# A pid file may be left from another machine's run, so each server is asked, not its pid file.
+if ! asnews "$bin/ctlinnd -s mode" 2>/dev/null; then
   asnews "$bin/rc.news"
 fi
-if ! running "/run/news/nnrpd-$port.pid" && ! (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
+if ! (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
   asnews "$bin/nnrpd -D -p $port -4 127.0.0.1"
 fi
 for i in $(seq 30); do
