@@ -13,10 +13,6 @@ namespace News
         #region Attributes
         private System.ComponentModel.IContainer components = null;
         private int delta = 0;
-        private StringFunction messageOutput;
-        private StatusBarDisplayMessage statusBarDisplayMessage;
-        private EngineDisplayMessage engineDisplayMessage;
-        private FileDownloaded fileDownloaded;
         private List<MessagePart> messageParts;
         private List<Engine> engines;
         #endregion Attributes
@@ -123,42 +119,12 @@ namespace News
         }
 
         #region MessageOutput Event
-        public event StringFunction MessageOutput
-        {
-            add
-            {
-                // This is a lock-free add. The handler list is combined and swapped in only if no
-                // other thread changed it in the meantime; otherwise the loop retries with the
-                // newer list. The same pattern is used by the remove accessor and by the other
-                // events below.
-                StringFunction stringFunction = messageOutput;
-                StringFunction stringFunction2;
-                do
-                {
-                    stringFunction2 = stringFunction;
-                    StringFunction value2 = (StringFunction)Delegate.Combine(stringFunction2, value);
-                    stringFunction = Interlocked.CompareExchange<StringFunction>(ref messageOutput, value2, stringFunction2);
-                }
-                while (stringFunction != stringFunction2);
-            }
-            remove
-            {
-                StringFunction stringFunction = messageOutput;
-                StringFunction stringFunction2;
-                do
-                {
-                    stringFunction2 = stringFunction;
-                    StringFunction value2 = (StringFunction)Delegate.Remove(stringFunction2, value);
-                    stringFunction = Interlocked.CompareExchange<StringFunction>(ref messageOutput, value2, stringFunction2);
-                }
-                while (stringFunction != stringFunction2);
-            }
-        }
+        public event StringFunction MessageOutput;
         public void OnMessageOutput(string message)
         {
-            if (messageOutput != null)
+            if (MessageOutput != null)
             {
-                messageOutput(this, message);
+                MessageOutput(this, message);
             }
         }
         #endregion Events
@@ -251,109 +217,31 @@ namespace News
             return sBuilder.ToString();
         }
         #region StatusBarNewDisplayMessage Event
-        public event StatusBarDisplayMessage NewStatusBarDisplayMessage
-        {
-            add
-            {
-                StatusBarDisplayMessage statusBarDisplayMessage = this.statusBarDisplayMessage;
-                StatusBarDisplayMessage statusBarDisplayMessage2;
-                do
-                {
-                    statusBarDisplayMessage2 = statusBarDisplayMessage;
-                    StatusBarDisplayMessage value2 = (StatusBarDisplayMessage)Delegate.Combine(statusBarDisplayMessage2, value);
-                    statusBarDisplayMessage = Interlocked.CompareExchange<StatusBarDisplayMessage>(ref this.statusBarDisplayMessage, value2, statusBarDisplayMessage2);
-                }
-                while(statusBarDisplayMessage != statusBarDisplayMessage2);
-            }
-            remove
-            {
-                StatusBarDisplayMessage statusBarDisplayMessage = this.statusBarDisplayMessage;
-                StatusBarDisplayMessage statusBarDisplayMessage2;
-                do
-                {
-                    statusBarDisplayMessage2 = statusBarDisplayMessage;
-                    StatusBarDisplayMessage value2 = (StatusBarDisplayMessage)Delegate.Remove(statusBarDisplayMessage2, value);
-                    statusBarDisplayMessage = Interlocked.CompareExchange<StatusBarDisplayMessage>(ref this.statusBarDisplayMessage, value2, statusBarDisplayMessage2);
-                }
-                while (statusBarDisplayMessage != statusBarDisplayMessage2);
-            }
-        }
+        public event StatusBarDisplayMessage NewStatusBarDisplayMessage;
         public void OnStatusBarNewDisplayMessage(string message)
         {
-            if (statusBarDisplayMessage != null)
-                statusBarDisplayMessage(message);
+            if (NewStatusBarDisplayMessage != null)
+                NewStatusBarDisplayMessage(message);
         }
         #endregion StatusBarNewDisplayMessage Event
         #region EngineNewDisplayMessage Event
-        public event EngineDisplayMessage NewEngineDisplayMessage
-        {
-            add
-            {
-                EngineDisplayMessage engineDisplayMessage = this.engineDisplayMessage;
-                EngineDisplayMessage engineDisplayMessage2;
-                do
-                {
-                    engineDisplayMessage2 = engineDisplayMessage;
-                    EngineDisplayMessage value2 = (EngineDisplayMessage)Delegate.Combine(engineDisplayMessage2, value);
-                    engineDisplayMessage = Interlocked.CompareExchange<EngineDisplayMessage>(ref this.engineDisplayMessage, value2, engineDisplayMessage2);
-                }
-                while (engineDisplayMessage != engineDisplayMessage2);
-            }
-            remove
-            {
-                EngineDisplayMessage engineDisplayMessage = this.engineDisplayMessage;
-                EngineDisplayMessage engineDisplayMessage2;
-                do
-                {
-                    engineDisplayMessage2 = engineDisplayMessage;
-                    EngineDisplayMessage value2 = (EngineDisplayMessage)Delegate.Remove(engineDisplayMessage2, value);
-                    engineDisplayMessage = Interlocked.CompareExchange<EngineDisplayMessage>(ref this.engineDisplayMessage, value2, engineDisplayMessage2);
-                }
-                while (engineDisplayMessage != engineDisplayMessage2);
-            }
-        }
+        public event EngineDisplayMessage NewEngineDisplayMessage;
         /// <summary>
         /// delta shifts engine numbers before display, so several instances can report to one view
         /// without their engine ids overlapping.
         /// </summary>
         public void OnNewEngineDisplayMessage(int engineID, string file, string message)
         {
-            if (engineDisplayMessage != null)
-                engineDisplayMessage(engineID + this.delta, file, message);
+            if (NewEngineDisplayMessage != null)
+                NewEngineDisplayMessage(engineID + this.delta, file, message);
         }
         #endregion EngineNewDisplayMessage Event
         #region FileDownoladed Event
-        public event FileDownloaded NewFileDownloaded
-        {
-            add
-            {
-                FileDownloaded fileDownloaded = this.fileDownloaded;
-                FileDownloaded fileDownloaded2;
-                do
-                {
-                    fileDownloaded2 = fileDownloaded;
-                    FileDownloaded value2 = (FileDownloaded)Delegate.Combine(fileDownloaded2, value);
-                    fileDownloaded = Interlocked.CompareExchange<FileDownloaded>(ref this.fileDownloaded, value2, fileDownloaded2);
-                }
-                while (fileDownloaded != fileDownloaded2);
-            }
-            remove
-            {
-                FileDownloaded fileDownloaded = this.fileDownloaded;
-                FileDownloaded fileDownloaded2;
-                do
-                {
-                    fileDownloaded2 = fileDownloaded;
-                    FileDownloaded value2 = (FileDownloaded)Delegate.Remove(fileDownloaded2, value);
-                    fileDownloaded = Interlocked.CompareExchange<FileDownloaded>(ref this.fileDownloaded, value2, fileDownloaded2);
-                }
-                while (fileDownloaded != fileDownloaded2);
-            }
-        }
+        public event FileDownloaded NewFileDownloaded;
         public void OnNewFileDownloaded(string file)
         {
-            if (fileDownloaded != null)
-                fileDownloaded(file);
+            if (NewFileDownloaded != null)
+                NewFileDownloaded(file);
         }
         #endregion FileDownoladed Event
 
