@@ -137,15 +137,12 @@ namespace News
             fileContents = "<nzb>" + fileContents.Substring(xmlStart, xmlEnd - xmlStart) + "</nzb>";
             XmlDocument xDoc = new XmlDocument();
             xDoc.LoadXml(fileContents);
-            XmlElement xRoot = xDoc.GetElementById("nzb");
             XmlNode xNode = xDoc["nzb"];
-            int fileCount = 1;
             foreach(XmlNode node in xNode.ChildNodes)
             {
                 if (node.Name == "file")
                 {
                     AddFileToDatabase(node);
-                    fileCount++;
                 }
             }
         }
@@ -262,7 +259,6 @@ namespace News
         {
             GetDataViewOfParts(files);
             SetUpEngines(engineCount, ipAdd, tcpPort, userName, password);
-            DateTime startDT = DateTime.Now;
             for (int i = 0; i < engines.Count; i++)
             {
                 engines[i].Connect();
@@ -314,7 +310,6 @@ namespace News
         public List<Engine> SetUpEngines(int engineCount, System.Net.IPAddress ipAdd, int TCPPort, string userName, string password)
         {
             engines = new List<Engine>();
-            DateTime startDT = DateTime.Now;
             for (int i = 0; i < engineCount; i++)
             {
                 Engine eng = new Engine(i, new System.Net.IPEndPoint(ipAdd, TCPPort), userName, password);
