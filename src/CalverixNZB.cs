@@ -160,7 +160,7 @@ namespace News
         }
         private void AddFileToDatabase(XmlNode xnode)
         {
-            string postID = xnode.Attributes["poster"].Value;
+            string poster = xnode.Attributes["poster"].Value;
             string date = xnode.Attributes["date"].Value;
             string subject = xnode.Attributes["subject"].Value;
             // These characters are removed because Windows does not allow them in file names. A
@@ -175,14 +175,14 @@ namespace News
             for (int i = 0; i < xList.Count; i++)
             {
                 int number = int.Parse(xList[i].Attributes["number"].Value);
-                bool found = true;
+                bool isNew = true;
                 // When a segment number appears more than once, only the first entry is kept.
                 foreach (Segment seg in segmentList)
                 {
                     if (seg.SegmentIndex == number)
-                        found = false;
+                        isNew = false;
                 }
-                if (found)
+                if (isNew)
                 {
                     Segment segment = new Segment();
                     segment.SegmentIndex = number;
@@ -191,7 +191,7 @@ namespace News
                 }
             }
             OnMessageOutput("Processed " + subject);
-            MessageFile mFile = new MessageFile(postID, date, subject, segmentList);
+            MessageFile mFile = new MessageFile(poster, date, subject, segmentList);
             mFile.SaveToFile(fileName);
             // Pauses 100 ms after each file is saved.
             Thread.Sleep(100);

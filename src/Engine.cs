@@ -427,9 +427,9 @@ namespace News
             }
         }
 
-        public void StoreMessage(byte[] buffer, string Subject)
+        public void StoreMessage(byte[] buffer, string fileName)
         {
-            FileStream fs = File.Open(Parameters.SegmentsDirectory + Subject + ".dat", FileMode.Create, FileAccess.Write, FileShare.Read);
+            FileStream fs = File.Open(Parameters.SegmentsDirectory + fileName + ".dat", FileMode.Create, FileAccess.Write, FileShare.Read);
             try
             {
                 int pos = SeekBytePattern(0, buffer, Encoding.ASCII.GetBytes("\r\n")) + 2;
